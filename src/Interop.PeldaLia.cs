@@ -422,6 +422,13 @@ namespace PeldaLia
         void AboutBox();
     }
     
+    [ComImport()]
+    [Guid("955625CA-4EA0-4E80-BD92-6C7784D3B158")]
+    [CoClass(typeof(TorbevanClientSocketClass))]
+    public interface TorbevanClientSocket : _DTorbevanClientSocket, _DTorbevanClientSocketEvents_Event
+    {
+    }
+    
     /// <summary>
     /// The control calls these event methods by DispId, so each DispId must match the id the
     /// control raises.
@@ -444,6 +451,19 @@ namespace PeldaLia
         [DispId(3)]
         [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         void SocketClose();
+    }
+    
+    [ComEventInterface(typeof(_DTorbevanClientSocketEvents), typeof(_DTorbevanClientSocketEvents_EventProvider))]
+    [TypeLibType(TypeLibTypeFlags.FHidden)]
+    [ComVisible(false)]
+    public interface _DTorbevanClientSocketEvents_Event
+    {
+        
+        event _DTorbevanClientSocketEvents_SocketRecieveEventHandler SocketRecieve;
+        
+        event _DTorbevanClientSocketEvents_SocketErrEventHandler SocketErr;
+        
+        event _DTorbevanClientSocketEvents_SocketCloseEventHandler SocketClose;
     }
     
     /// <summary>
