@@ -105,11 +105,12 @@ static void *Reader(void *arg)
 {
     Control *c = arg;
     char buf[4096], why[128];
-    int have = 0, n, used;
+    int have = 0, n, used, unicode;
     while ((n = recv(c->sock, buf + have, sizeof buf - have, 0)) > 0) {
         have += n;
-        used = c->unicode ? have & ~1 : have;
-        if (used) Fire(c, 7, MakeBstr(buf, used, c->unicode));
+        unicode = c->unicode;
+        used = unicode ? have & ~1 : have;
+        if (used) Fire(c, 7, MakeBstr(buf, used, unicode));
         memmove(buf, buf + used, have -= used);
     }
     if (n == 0) Fire(c, 9, NULL);
