@@ -322,8 +322,35 @@ namespace PeldaLia
             this.m_ConnectionPointContainer = ((IConnectionPointContainer)(container));
         }
         
+        /// <summary>
+        /// Detaches every sink still advised and releases the connection point, so the control
+        /// stops calling the handlers.
+        /// </summary>
         public void Dispose()
         {
+            System.Threading.Monitor.Enter(this);
+            try
+            {
+                if ((this.m_ConnectionPoint != null))
+                {
+                    int cnt = this.m_aEventSinkHelpers.Count;
+                    int index = 0;
+                    for (
+                    ; (index < cnt); 
+                    index = (index + 1))
+                    {
+                        _DTorbevanClientSocketEvents_SinkHelper sinkHelper = ((_DTorbevanClientSocketEvents_SinkHelper)(this.m_aEventSinkHelpers[index]));
+                        this.m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                    }
+                    Marshal.ReleaseComObject(this.m_ConnectionPoint);
+                    this.m_ConnectionPoint = null;
+                    this.m_aEventSinkHelpers = null;
+                }
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this);
+            }
             System.GC.SuppressFinalize(this);
         }
     }

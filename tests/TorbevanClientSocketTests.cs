@@ -164,7 +164,7 @@ public class TorbevanClientSocketTests
     }
 
     [Fact]
-    public void EventProviderAddsAndRemovesHandlersOnOneConnectionPoint()
+    public void EventProviderAddsRemovesAndDisposesHandlersOnOneConnectionPoint()
     {
         TorbevanClientSocket socket = new TorbevanClientSocket();
         var events = Events(socket);
@@ -184,6 +184,9 @@ public class TorbevanClientSocketTests
         socket.SendPacket(Loopback, port, "x");
         Assert.Equal(new[] { 1, 2 }, calls);
         events.SocketErr += first;
+        socket.SendPacket(Loopback, port, "x");
+        Assert.Equal(new[] { 2, 2 }, calls);
+        ((IDisposable)events).Dispose();
         socket.SendPacket(Loopback, port, "x");
         Assert.Equal(new[] { 2, 2 }, calls);
     }
