@@ -89,29 +89,13 @@ namespace PeldaLia
         /// </summary>
         private void Init()
         {
-            IConnectionPoint tmp = null;
-            System.Guid tmp2 = new System.Guid(new byte[] {
-                    140,
-                    252,
-                    111,
-                    132,
-                    223,
-                    199,
-                    178,
-                    75,
-                    188,
-                    165,
-                    90,
-                    209,
-                    8,
-                    158,
-                    155,
-                    80});
+            IConnectionPoint connectionPoint = null;
+            System.Guid eventsInterfaceId = typeof(_DTorbevanClientSocketEvents).GUID;
             // The interface id is passed by ref because the ComTypes signature requires it. A
             // failing lookup throws before m_ConnectionPoint is set, so it stays null and the next
             // add retries Init.
-            this.m_ConnectionPointContainer.FindConnectionPoint(ref tmp2, out tmp);
-            this.m_ConnectionPoint = ((IConnectionPoint)(tmp));
+            this.m_ConnectionPointContainer.FindConnectionPoint(ref eventsInterfaceId, out connectionPoint);
+            this.m_ConnectionPoint = connectionPoint;
             this.m_aEventSinkHelpers = new ArrayList();
         }
         
